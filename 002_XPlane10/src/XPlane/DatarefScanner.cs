@@ -4,6 +4,7 @@ namespace XPlane
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.SystemExtensions;
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
     using IXROREN.neXt.Data.CSV;

@@ -166,7 +166,7 @@ namespace XPlane10
 
         public static void UnregisterDataRefs()
         {
-            DataRefData.Keys.ForEach(k => NativeMethods.XPLMUnregisterDataAccessor(k));
+            DataRefData.Values.ForEach(v => NativeMethods.XPLMUnregisterDataAccessor(v.DataRef));
         }
     }
 }

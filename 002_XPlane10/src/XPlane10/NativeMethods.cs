@@ -231,6 +231,9 @@ namespace XPlane10
 		#region Misc
 		[DllImport("XPLM_64.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern void XPLMSpeakString(string inString);
+
+		[DllImport("XPLM_64.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+		public static extern void XPLMSimulateKeyPress(int inKeyType, int inKey);
 		#endregion
 
 		#region Data Access
@@ -403,6 +406,15 @@ namespace XPlane10
 				sb.Append((char)*ptr++);
 
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// The text up to the first zero byte (all of it without one), each byte widened to a char.
+		/// </summary>
+		internal static string ToAnsiString(this byte[] data)
+		{
+			int end = Array.IndexOf(data, (byte)0);
+			return Encoding.Latin1.GetString(data, 0, end < 0 ? data.Length : end);
 		}
 		#endregion
 	}
