@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using NetworkingDataContracts;
+using NetworkingDataContracts.GamePlugin;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -71,6 +72,11 @@ public class PluginFixture : IDisposable
     }
 
     public ServiceWorker Worker => Field<ServiceWorker>(typeof(XPLMInterface), "m_ServiceWorker");
+
+    public XCommandRefModel Command(string name) => Command(Worker, name);
+
+    public static XCommandRefModel Command(ServiceWorker worker, string name)
+        => Field<Dictionary<string, XCommandRefModel>>(worker, "CommandRefs").GetValueOrDefault(name);
 
     /// <summary>
     /// The next line the server printed that contains text, after the last one found.

@@ -47,10 +47,10 @@ public partial class PluginTests
         File.WriteAllText(list, "rules/a\tFirst command\nrules/b Second  one\nrules/alone\n leading/space text\n\n");
         var svc = new ServiceWorker();
         DatarefReader.LoadCommandRefs(list, svc);
-        Assert.Equal(("First command", true), (svc.FindCommandRef("rules/a").CommandDescription, svc.FindCommandRef("rules/a").Disposable));
-        Assert.Equal("Second  one", svc.FindCommandRef("rules/b").CommandDescription);
-        Assert.Null(svc.FindCommandRef("rules/alone"));
-        Assert.Null(svc.FindCommandRef("leading/space"));
+        Assert.Equal(("First command", true), (Command(svc, "rules/a").CommandDescription, Command(svc, "rules/a").Disposable));
+        Assert.Equal("Second  one", Command(svc, "rules/b").CommandDescription);
+        Assert.Null(Command(svc, "rules/alone"));
+        Assert.Null(Command(svc, "leading/space"));
     }
 
     [Fact]

@@ -97,9 +97,9 @@ public partial class PluginTests : IClassFixture<PluginFixture>
     {
         XPLMHost.LoadAircraft(Path.Combine(x.Folder, "Aircraft/Sample C172/Sample C172.acf"));
         Assert.Equal("Sample Cessna 172", Field<string>(typeof(XPLMInterface), "CurrentAircraftName"));
-        var command = x.Worker.FindCommandRef("sim/lights/beacon_lights_toggle");
+        var command = x.Command("sim/lights/beacon_lights_toggle");
         Assert.Equal(("Beacon lights toggle.", false), (command.CommandDescription, command.Disposable));
-        Assert.NotNull(x.Worker.FindCommandRef("ixroren/flight_controls/flaps_full_up"));
+        Assert.NotNull(x.Command("ixroren/flight_controls/flaps_full_up"));
         Assert.Equal(PluginFlightStatus.NotLoaded, Status);
     }
 
@@ -245,7 +245,7 @@ public partial class PluginTests : IClassFixture<PluginFixture>
         var flag = x.Worker.FindDataRef("other/plugin/flag");
         Assert.Equal((XPLMDataTypeID.Float, true), (flag.DataType, flag.ReadOnly));
         Assert.Null(x.Worker.FindDataRef("other/plugin/unknown"));
-        Assert.Equal(("Plugin Command", true), (x.Worker.FindCommandRef("other/plugin/command").CommandDescription, x.Worker.FindCommandRef("other/plugin/command").Disposable));
+        Assert.Equal(("Plugin Command", true), (x.Command("other/plugin/command").CommandDescription, x.Command("other/plugin/command").Disposable));
     }
 
     [Fact]
@@ -267,9 +267,9 @@ public partial class PluginTests : IClassFixture<PluginFixture>
         Assert.True(x.Worker.FindDataRef("ixroren/settings/plugin").IsDisposable);
         XPLMHost.LoadAircraft(acf);
         x.ExpectServer("GP.AircraftChanged: ACF Name 'Other Plane'");
-        Assert.Null(x.Worker.FindCommandRef("other/plugin/command"));
+        Assert.Null(x.Command("other/plugin/command"));
         Assert.Null(x.Worker.FindDataRef("ixroren/settings/plugin"));
-        Assert.NotNull(x.Worker.FindCommandRef("sim/lights/beacon_lights_toggle"));
+        Assert.NotNull(x.Command("sim/lights/beacon_lights_toggle"));
         Assert.NotNull(x.Worker.FindDataRef("other/plugin/flag"));
     }
 

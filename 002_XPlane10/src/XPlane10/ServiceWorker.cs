@@ -83,11 +83,6 @@ namespace XPlane10
             return LockObject.Lock(() => DataRefs.TryGetValue(name, out var d) ? d : null);
         }
 
-        internal XCommandRefModel FindCommandRef(string name)
-        {
-            return LockObject.Lock(() => CommandRefs.TryGetValue(name, out var c) ? c : null);
-        }
-
         private List<XDataRef> AllDataRefs()
         {
             return LockObject.Lock(() => DataRefs.Values.ToList());
@@ -199,28 +194,37 @@ namespace XPlane10
             var all = AllDataRefs();
             all.Where(d => d.NeedSetValue).ForEach(d => d.RemoteSetValue());
 
-            bool connected = m_Proxy.IsConnected;
-            if (!connected && DateTime.Now >= NextConnect)
+            try
             {
-                NextConnect = DateTime.Now.AddSeconds(2);
-                connected = m_Proxy.CheckConnection();
-            }
-            if (connected && !WasConnected)
-            {
-                m_Proxy.SendSetup(new XSetupRecord
+                bool connected = m_Proxy.IsConnected;
+                if (!connected && DateTime.Now >= NextConnect)
                 {
-                    Datarefs = RootDataRefs().Cast<XDataRefModel>().ToList(),
-                    Commands = AllCommandRefs()
-                });
-                m_Proxy.AircraftChanged(CurrentAircraftEntry());
-            }
-            WasConnected = connected;
-            if (!connected) return;
+                    NextConnect = DateTime.Now.AddSeconds(2);
+                    connected = m_Proxy.CheckConnection();
+                }
+                if (connected && !WasConnected)
+                {
+                    m_Proxy.SendSetup(new XSetupRecord
+                    {
+                        Datarefs = RootDataRefs().Cast<XDataRefModel>().ToList(),
+                        Commands = AllCommandRefs()
+                    });
+                    m_Proxy.AircraftChanged(CurrentAircraftEntry());
+                }
+                WasConnected = connected;
+                if (!connected) return;
 
-            foreach (var dref in all.Where(d => d.Parent == d && d.IsMonitored))
+                foreach (var dref in all.Where(d => d.Parent == d && d.IsMonitored))
+                {
+                    dref.Update(Counter);
+                    SendUpdate(dref);
+                }
+            }
+            catch (Exception ex)
             {
-                dref.Update(Counter);
-                SendUpdate(dref);
+                // A connection lost while sending: the setup is sent again after the next connect.
+                logger.Error("ServiceWorker: " + ex.Message);
+                WasConnected = false;
             }
         }
 

@@ -44,12 +44,4 @@ namespace XPlane10
         WaitingForInit,
         Running
     }
-
-    /// <summary>
-    /// Receives the events that IXROREN.neXt sends to the plugin.
-    /// </summary>
-    public interface IServiceProxy
-    {
-        void Schedule(NetworkingDataContracts.NetworkEvent networkEvent);
-    }
 }
