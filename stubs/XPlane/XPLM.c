@@ -449,21 +449,24 @@ EXPORT void XPLMUnregisterCommandHandler(ref_t command, command_f handler, int b
 }
 
 /* The handlers get the phase until one returns 0. */
-static void run_phase(ref_t command, int phase, const char *what)
+static void call_handlers(ref_t command, int phase)
 {
-    if (command < 1 || command > commandCount) return;
-    say("XPLM command %s %s", commands[command - 1].name, what);
     for (int i = 0; i < handlerCount; i++)
         if (handlers[i].active && handlers[i].command == command && !handlers[i].handler(command, phase, handlers[i].refcon))
             break;
 }
 
+static void run_phase(ref_t command, int phase, const char *what)
+{
+    if (command < 1 || command > commandCount) return;
+    say("XPLM command %s %s", commands[command - 1].name, what);
+    call_handlers(command, phase);
+}
+
 EXPORT int XPLMCommandOnce(ref_t command)
 {
     run_phase(command, PHASE_BEGIN, "once");
-    for (int i = 0; i < handlerCount; i++)
-        if (handlers[i].active && handlers[i].command == command && !handlers[i].handler(command, PHASE_END, handlers[i].refcon))
-            break;
+    call_handlers(command, PHASE_END);
     return 1;
 }
 

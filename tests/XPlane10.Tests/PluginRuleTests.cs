@@ -85,7 +85,7 @@ public partial class PluginTests
     {
         var tail = NewDataRef("sim/aircraft/view/acf_tailnum");
         tail.Update(1);
-        Assert.Equal((GamePluginTypeIDString: NetworkingDataContracts.GamePlugin.GamePluginTypeID.String, true), (tail.ValueType, tail.ReadOnly));
+        Assert.Equal((NetworkingDataContracts.GamePlugin.GamePluginTypeID.String, true), (tail.ValueType, tail.ReadOnly));
         tail.ClearDirty();
         NativeMethods.XPLMSetDatab(Ref("sim/aircraft/view/acf_tailnum"), System.Text.Encoding.ASCII.GetBytes("N123"), 0, 4);
         tail.Update(20);

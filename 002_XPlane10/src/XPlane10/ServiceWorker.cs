@@ -214,17 +214,26 @@ namespace XPlane10
                 WasConnected = connected;
                 if (!connected) return;
 
-                foreach (var dref in all.Where(d => d.Parent == d && d.IsMonitored))
-                {
-                    dref.Update(Counter);
-                    SendUpdate(dref);
-                }
+                SendMonitored(all, false);
             }
             catch (Exception ex)
             {
                 // A connection lost while sending: the setup is sent again after the next connect.
                 logger.Error("ServiceWorker: " + ex.Message);
                 WasConnected = false;
+            }
+        }
+
+        /// <summary>
+        /// Reads every monitored dataref (an array as its parent) and sends what changed, or all
+        /// of them when forced.
+        /// </summary>
+        private void SendMonitored(List<XDataRef> all, bool force)
+        {
+            foreach (var dref in all.Where(d => d.Parent == d && d.IsMonitored))
+            {
+                dref.Update(Counter, force);
+                SendUpdate(dref);
             }
         }
 
@@ -296,11 +305,7 @@ namespace XPlane10
                     PressKeys(e);
                     break;
                 case "GP.ForceUpdate":
-                    foreach (var d in RootDataRefs().Where(d => d.IsMonitored))
-                    {
-                        d.Update(Counter, true);
-                        SendUpdate(d);
-                    }
+                    SendMonitored(AllDataRefs(), true);
                     break;
                 case "GP.GetAircrafts":
                     SendAircrafts();
