@@ -92,6 +92,7 @@ namespace NetworkCommsDotNet.Connections
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
+            catch (ArgumentException) when (!stream.CanRead) { }
             CloseConnection(false, 0);
         }
 

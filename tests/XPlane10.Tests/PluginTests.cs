@@ -276,6 +276,13 @@ public partial class PluginTests : IClassFixture<PluginFixture>
     [Fact]
     public void Step18_RejectedAnswerClosesAndShutdownReconnects()
     {
+        x.Server.Send("GP.StartMonitoring sim/cockpit/misc/vacuum");
+        x.Server.Send("GP.Shutdown bye");
+        x.ExpectServer("GP.Disconnect: DISCONNECT");
+        x.ExpectServer("-> CONNECTION_OK");
+        Assert.Equal("GP.Setup: 18 datarefs, 5 commands", x.ExpectServer("GP.Setup:"));
+        x.ExpectServer("GP.AircraftChanged: ACF Name 'Other Plane'");
+
         x.Server.Result = RemoteServiceResult.CONNECTION_REJECTED;
         x.Server.Send("GP.Shutdown bye");
         x.ExpectServer("GP.Disconnect: DISCONNECT");

@@ -164,6 +164,7 @@ namespace XPlane10
             m_Proxy = prefs.LocalConnection
                 ? new IXRORENServiceProxy(this, "XPLANE", "IXROREN.neXt")
                 : new IXRORENServiceProxy(this, "XPLANE", "IXROREN.neXt", prefs.ServerHost, prefs.ServerPort);
+            m_Proxy.ConnectionLost += (sender, e) => WasConnected = false;
             m_EventQueue = new ManagedQueue<NetworkEvent, ServiceWorker>("RemoteEvents", this, HandleEvent);
             m_Worker = new IXRORENBackgroundWorker("ServiceWorker", this);
             m_Worker.SetIntervall(TimeSpan.FromMilliseconds(100));
@@ -204,6 +205,7 @@ namespace XPlane10
                 }
                 if (connected && !WasConnected)
                 {
+                    WasConnected = true;
                     m_Proxy.SendSetup(new XSetupRecord
                     {
                         Datarefs = RootDataRefs().Cast<XDataRefModel>().ToList(),
@@ -211,7 +213,6 @@ namespace XPlane10
                     });
                     m_Proxy.AircraftChanged(CurrentAircraftEntry());
                 }
-                WasConnected = connected;
                 if (!connected) return;
 
                 SendMonitored(all, false);
