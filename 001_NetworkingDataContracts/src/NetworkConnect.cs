@@ -117,9 +117,8 @@ namespace NetworkingDataContracts
                     return (T)Convert.ChangeType(new Guid(Data[key]), typeof(T));
                 if (typeof(T)==typeof(Version))
                     return (T)Convert.ChangeType(new Version(Data[key]), typeof(T));
-                // Unlike NetworkEvent.GetData, no culture is passed here, so numbers are parsed
-                // with the current culture while AddData writes them invariant.
-                return (T)Convert.ChangeType(Data[key], typeof(T));
+                // Parsed invariant, as AddData writes them.
+                return (T)Convert.ChangeType(Data[key], typeof(T), CultureInfo.InvariantCulture);
             }
             catch
             {

@@ -55,9 +55,8 @@ namespace NetworkingDataContracts
             if (!string.IsNullOrEmpty(e.EventTrigger))
             {
                 // The trigger holds ';'-separated integer key codes, for example "16;65" gives
-                // Keys [16, 65]. An empty segment such as a trailing ';' makes Convert.ToInt32
-                // throw.
-                Array.ForEach<string>(e.EventTrigger.Split(';'), x => result.Keys.Add(Convert.ToInt32(x)));
+                // Keys [16, 65]. Empty segments, such as after a trailing ';', are skipped.
+                Array.ForEach<string>(e.EventTrigger.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), x => result.Keys.Add(Convert.ToInt32(x)));
             }
             return result;
         }

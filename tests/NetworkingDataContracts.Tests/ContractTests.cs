@@ -102,7 +102,7 @@ public class ContractTests
         var update = RoundTrip<vFIPUpdate>(new vFIPUpdate { Serial = "FIP-1", Frame = 42, Data = new[] { 1.5, -2 } });
         Assert.Equal(("FIP-1", 42L), (update.Serial, update.Frame));
         Assert.Equal(new[] { 1.5, -2 }, update.Data);
-        Assert.Null(RoundTrip<vFIPUpdate>(new vFIPUpdate { Data = new double[0] }).Data);
+        Assert.Empty(RoundTrip<vFIPUpdate>(new vFIPUpdate { Data = new double[0] }).Data);
     }
 
     [Fact]
@@ -129,7 +129,8 @@ public class ContractTests
         Assert.Equal((50, 0, 0, false), (macro.Duration, macro.Repeat, macro.Pause, macro.IsPause));
         NetworkKeyMacro pause = new NetworkEvent("k", "n", "").WithData("PAUSE", 200);
         Assert.Equal((true, 200), (pause.IsPause, pause.Pause));
-        Assert.Throws<FormatException>(() => { NetworkKeyMacro bad = new NetworkEvent("k", "n", "65;"); });
+        NetworkKeyMacro trailing = new NetworkEvent("k", "n", "65;");
+        Assert.Equal(new[] { 65 }, trailing.Keys);
     }
 
     [Fact]
@@ -160,7 +161,7 @@ public class ContractTests
 
             var connect = new NetworkConnect().WithData("D", 1.5).WithData("V", new Version(3, 4));
             Assert.Equal("1.5", connect["D"]);
-            Assert.Equal(15, connect.GetData<double>("D"));
+            Assert.Equal(1.5, connect.GetData<double>("D"));
             Assert.Equal(new Version(3, 4), connect.GetData<Version>("V"));
             Assert.Equal(0, connect.GetData<int>("V"));
         }

@@ -21,7 +21,7 @@ public partial class PluginTests
         var list = Path.Combine(x.Folder, "rules-datarefs.txt");
         File.WriteAllText(list, "header\nversion\n" + string.Join("\n",
             "sim/test/matrix\tfloat[4][8]\ty", "sim/test/big\tfloat[300]\ty", "sim/test/edge\tint[250]\tn\tcount\tedge values",
-            "sim/graphics/view/view_type\tint\ty", "\t\t", "", "sim/cockpit/misc/vacuum\tfloat\ty", "test/rules/late\tfloat\ty") + "\n");
+            "sim/graphics/view/view_type\tint\ty", "\t\t", "", "sim/cockpit/misc/vacuum\tfloat\ty", "test/rules/late\tfloat\tn\tpsi\tlate value") + "\n");
         var svc = new ServiceWorker();
         Assert.False(DatarefReader.LoadDatarefs(list, svc, true, true));
         Assert.Null(svc.FindDataRef("sim/test/matrix"));
@@ -36,7 +36,8 @@ public partial class PluginTests
         Assert.False(DatarefReader.LoadDeferredDataRefs(svc));
         DataRefCallbacks.RegisterDataRef(new Units_of_Measure("test/rules/late"));
         Assert.True(DatarefReader.LoadDeferredDataRefs(svc));
-        Assert.Equal(XPLMDataTypeID.Float, svc.FindDataRef("test/rules/late").DataType);
+        var late = svc.FindDataRef("test/rules/late");
+        Assert.Equal((XPLMDataTypeID.Float, true, "psi", "late value", true), (late.DataType, late.ReadOnly, late.DefaultUnit, late.Description, late.IsDisposable));
         Assert.True(DatarefReader.LoadDatarefs(Path.Combine(x.Folder, "missing.txt"), svc));
     }
 

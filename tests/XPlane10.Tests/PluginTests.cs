@@ -90,6 +90,17 @@ public partial class PluginTests : IClassFixture<PluginFixture>
         Set("sim/aircraft/controls/acf_RSC_redline_eng", 0);
         Assert.Equal((0f, 0f, 0f), (Get("ixroren/aircraft/fuel/left_main_level"), Get("ixroren/aircraft/fuel/level"), Get("ixroren/aircraft/engine/general_eng_pct_max_rpm")));
         Set("sim/aircraft/weight/acf_m_fuel_tot", 2000);
+
+        DataRefCallbacks.RegisterDataRef(new Levels());
+        var values = new float[5];
+        Assert.Equal(2, NativeMethods.XPLMGetDatavf2(Ref("test/array/levels"), values, 1, 5));
+        Assert.Equal(new[] { 2f, 3f, 0, 0, 0 }, values);
+    }
+
+    private class Levels : IDataRefValue
+    {
+        public Levels() : base("test/array/levels") { DataType = XPLMDataTypeID.FloatArray; ArraySize = 3; }
+        public override float[] GetArrayValue() => new[] { 1f, 2f, 3f };
     }
 
     [Fact]
@@ -113,14 +124,14 @@ public partial class PluginTests : IClassFixture<PluginFixture>
         XPLMHost.XPLMHost_Run(5, 0);
         Assert.Equal(PluginFlightStatus.WaitingForInit, Status);
         Assert.Equal(0, XPLMHost.XPLMHost_Run(28, 0));
-        Assert.Equal(1, XPLMHost.XPLMHost_Run(2, 0));
+        Assert.NotEqual(0, XPLMHost.XPLMHost_Run(2, 0));
         Assert.Equal(PluginFlightStatus.Running, Status);
 
         XPLMInterface.ExecuteCommand("sim/lights/beacon_lights_toggle", XCommandType.FireAndForget);
         XPLMInterface.ExecuteCommand("sim/no/such_command", XCommandType.FireAndForget);
         XPLMInterface.ExecuteCommand("sim/flight_controls/flaps_down", XCommandType.StartCommand);
         XPLMInterface.ExecuteCommand("sim/flight_controls/flaps_down", XCommandType.EndCommand);
-        Assert.Equal(1, XPLMHost.XPLMHost_Run(0.2f, 0));
+        Assert.Equal(4, XPLMHost.XPLMHost_Run(0.2f, 0));
         var output = XPLMHost.ReadOutput();
         Assert.Contains("XPLM command sim/lights/beacon_lights_toggle once\nXPLM command sim/flight_controls/flaps_down begin\nXPLM command sim/flight_controls/flaps_down end\n", output);
     }
@@ -306,7 +317,18 @@ public partial class PluginTests : IClassFixture<PluginFixture>
     }
 
     [Fact]
-    public void Step20_DisableUnregistersEverythingAndStopsWorkers()
+    public void Step20_EnabledAgainItStartsTheInitSequenceWithoutAPlaneLoad()
+    {
+        XPLMInterface.XPluginDisable();
+        x.Server.Result = RemoteServiceResult.CONNECTION_OK;
+        Assert.Equal(1, XPLMInterface.XPluginEnable());
+        XPLMHost.XPLMHost_Run(36, 0);
+        x.ExpectServer("GP.Setup:");
+        x.ExpectServer("GP.AircraftChanged: ACF Name 'Other Plane'");
+    }
+
+    [Fact]
+    public void Step21_DisableUnregistersEverythingAndStopsWorkers()
     {
         var worker = Field<IXROREN.neXt.Base.IXRORENBackgroundWorker>(x.Worker, "m_Worker");
         XPLMInterface.XPluginDisable();

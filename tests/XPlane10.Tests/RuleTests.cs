@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -9,6 +10,7 @@ using IXROREN.neXt.Data.DataContracts;
 using IXROREN.neXt.Globals;
 using NetworkingDataContracts;
 using NetworkingDataContracts.GamePlugin;
+using NetworkingDataContracts.vFIP;
 using XPlane;
 using XPlane10;
 using XPlane10.Datarefs;
@@ -55,7 +57,7 @@ public class RuleTests : IDisposable
         Assert.Equal((false, 6), (scanner.DataRefs[1].ReadOnly, scanner.DataRefs[1].NumberOfChilds));
         Assert.Equal(3, scanner.DataRefs[2].NumberOfChilds);
         var command = Assert.Single(scanner.CommandRefs);
-        Assert.Equal(("lua/cmd", " Do it now"), (command.CommandName, command.CommandDescription));
+        Assert.Equal(("lua/cmd", "Do it now"), (command.CommandName, command.CommandDescription));
     }
 
     [Fact]
@@ -73,7 +75,7 @@ public class RuleTests : IDisposable
 
         var acf = Write("Aircraft/Jet/Jet.acf", "I\n1100 Version\nACF\nP acf/_name Jet\nP acf/_author Someone\nP acf/_is_seaplane 1\n");
         var entry = new DatarefScanner(folder).ReadAircraftAcf(acf);
-        Assert.Equal(("Jet", "Someone", "Seaplane", "/aircraft/jet/jet.acf", "Jet"), (entry.Name, entry.CreatedBy, entry.AircraftTypeRole, entry.Filename, entry.DatarefCategory));
+        Assert.Equal(("Jet", "Someone", "Seaplane", "aircraft/jet/jet.acf", "Jet"), (entry.Name, entry.CreatedBy, entry.AircraftTypeRole, entry.Filename, entry.DatarefCategory));
         Assert.Equal(Convert.ToHexString(MD5.HashData(File.ReadAllBytes(acf))).ToLowerInvariant(), entry.MD5);
         Assert.Null(new DatarefScanner(folder).ReadAircraftAcf(Write("Aircraft/Bin.acf", "binary")));
     }
@@ -89,6 +91,7 @@ public class RuleTests : IDisposable
         var broken = DataLoader.ReadFromFile<ServiceWorkerPrefs>(file);
         Assert.Equal((true, "127.0.0.1", 8181), (broken.LocalConnection, broken.ServerHost, broken.ServerPort));
         Assert.Equal(8181, DataLoader.ReadFromFile<ServiceWorkerPrefs>(Path.Combine(folder, "missing.sdm")).ServerPort);
+        Assert.Throws<DirectoryNotFoundException>(() => DataLoader.SaveToFile(Path.Combine(folder, "missing/prefs.sdm"), read));
     }
 
     [Fact]
@@ -149,5 +152,17 @@ public class RuleTests : IDisposable
         var models = Enumerable.Range(0, 3).Select(_ => { var m = new XDataRefModel(); m.Deserialize(stream); return m; }).ToList();
         Assert.Equal(new object[] { "abc", 1.0, "" }, models.Select(m => m.CurrentValue));
         Assert.Equal(stream.Length, stream.Position);
+
+        var update = new vFIPUpdate("FIP-1", 1, new[] { new vFIPUpdate_Data() });
+        stream = new MemoryStream();
+        new vFIPUpdate("FIP-1", 2, new vFIPUpdate_Data[0]).Serialize(stream);
+        stream.Position = 0;
+        update.Deserialize(stream);
+        Assert.Empty(update.Data);
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.Equal(12.5, new NetworkConnect().WithData("SIMVERSION", 12.5).GetData<double>("SIMVERSION")); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }

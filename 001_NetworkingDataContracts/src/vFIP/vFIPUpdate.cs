@@ -38,8 +38,8 @@ namespace NetworkingDataContracts.vFIP
                 Serial = br.ReadString();
                 Frame = br.ReadInt64();
                 var count = br.ReadInt32();
-                // With count 0, Data stays as it was, null on a fresh instance, so receivers must
-                // handle null.
+                // With count 0, Data is empty, so no values of an earlier update stay.
+                Data = new double[0];
                 if (count > 0)
                 {
                     var values = new List<double>();

@@ -457,8 +457,8 @@ namespace NetworkingDataContracts
             if (!string.IsNullOrEmpty(e.EventTrigger))
             {
                 // The trigger is a ';'-separated list of integers, e.g. "17;65" gives keys 17 and
-                // 65; a non-numeric part throws FormatException.
-                Array.ForEach(e.EventTrigger.Split(';'), x => res.Keys.Add(Convert.ToInt32(x)));
+                // 65; empty parts are skipped and a non-numeric part throws FormatException.
+                Array.ForEach(e.EventTrigger.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), x => res.Keys.Add(Convert.ToInt32(x)));
             }
             return res;
         }

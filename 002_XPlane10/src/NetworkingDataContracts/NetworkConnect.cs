@@ -78,7 +78,7 @@ namespace NetworkingDataContracts
                     return (T)(object)new Guid(Data[key]);
                 if (typeof(T) == typeof(Version))
                     return (T)(object)new Version(Data[key]);
-                return (T)Convert.ChangeType(Data[key], typeof(T));
+                return (T)Convert.ChangeType(Data[key], typeof(T), CultureInfo.InvariantCulture);
             }
             catch
             {

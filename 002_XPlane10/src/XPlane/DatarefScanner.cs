@@ -21,10 +21,11 @@ namespace XPlane
     {
         public DatarefScanner(string baseDir)
         {
-            // Lowercased because ReadAircraftAcf strips it from a lowercased file name, which
-            // makes that match case-insensitive.
+            // Ends in a separator, so the file names that ReadAircraftAcf makes relative to it
+            // start without one. Lowercased because ReadAircraftAcf strips it from a lowercased
+            // file name, which makes that match case-insensitive.
+            if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString())) baseDir += Path.DirectorySeparatorChar;
             BaseDirectory = baseDir.ToLowerInvariant();
-            if (!baseDir.EndsWith("\\")) baseDir += "\\";
         }
 
         public string BaseDirectory { get; set; }
@@ -181,7 +182,7 @@ namespace XPlane
                         var attribs = p.Split(',').ToList();
                         for (int k = 0; k < attribs.Count; k++)
                         {
-                            attribs[k] = attribs[k].Replace("\"", "");
+                            attribs[k] = attribs[k].Replace("\"", "").Trim();
                         }
                         if (attribs.Count < 2)
                         {

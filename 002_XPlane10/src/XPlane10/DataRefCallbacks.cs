@@ -79,14 +79,14 @@ namespace XPlane10
                 {
                     // A null buffer means X-Plane is asking for the array length.
                     if (inFloat == IntPtr.Zero) return info.ArraySize;
-                    // A request larger than the array, or one starting past its end, returns no
-                    // values.
-                    if (inMax > info.ArraySize || inPosition > info.ArraySize-1) return 0;
+                    // A request starting past the end returns no values; one larger than the rest
+                    // of the array gets the values there are.
+                    if (inPosition > info.ArraySize-1) return 0;
                     float[] arr = info.GetArrayValue();
                     if (arr == null) return 0;
 
-                    Marshal.Copy(arr, inPosition, inFloat, Math.Min(inMax, arr.Length));
-                    return Math.Min(inMax, arr.Length);
+                    Marshal.Copy(arr, inPosition, inFloat, Math.Min(inMax, arr.Length - inPosition));
+                    return Math.Min(inMax, arr.Length - inPosition);
                 }
                 return 0;
             }

@@ -395,9 +395,7 @@ namespace XPlane10
                 logger.Warn($"{this.Name} size mismatch. wanted {DataSize} got {filled}");
             }
             var nValue = System.Text.Encoding.UTF8.GetString(temp);
-            SetValue(nValue, force);
-            // Always returns false, even when the string changed, so a caller using the return
-            // value does not see byte-data changes.
+            updated = SetValue(nValue, force);
             return updated;
         }
         

@@ -214,7 +214,8 @@ namespace XPlane10
             {
                 m_ServiceWorker = new ServiceWorker();
                 myFlightLoop = FlightLoopCallback;
-                myMenuCallback = MenuHandlerCallback;
+                // The menu keeps the delegate it was created with, so that one stays referenced.
+                myMenuCallback = myMenuCallback ?? MenuHandlerCallback;
 
                 DataRefCallbacks.RegisterDataRef(new DataRefs.Ixroren_Has_Plugin("ixroren/settings/plugin"));
                 DataRefCallbacks.RegisterDataRef(new DataRefs.Units_of_Measure("ixroren/settings/units_of_measure"));
@@ -248,8 +249,15 @@ namespace XPlane10
                     NativeMethods.XPLMEnableMenuItem(PluginMenuID, menuItem, 1);
                 }
                 // An interval of 0 registers the callback inactive. It is first scheduled on
-                // PLANE_LOADED or by ExecuteCommand.
+                // PLANE_LOADED.
                 NativeMethods.XPLMRegisterFlightLoopCallback(myFlightLoop, 0.0f, 0);
+                // Enabled again with an aircraft loaded: no PLANE_LOADED follows, so its init
+                // sequence starts here.
+                if (CurrentAircraftName.Length > 0)
+                {
+                    PluginFlightStatus = PluginFlightStatus.NotLoaded;
+                    XPluginReceiveMessage(0, XPLMMessageID.XPLM_MSG_PLANE_LOADED, IntPtr.Zero);
+                }
 
                 DataRefCallbacks.AnnounceDataRefs();
 
@@ -436,11 +444,10 @@ namespace XPlane10
                         m_ServiceWorker.Start();
 
                     PluginFlightStatus = PluginFlightStatus.Running;
-                    // Commands queued during init run 10 s later. Returning 0 instead stops the
-                    // callback until ExecuteCommand reschedules it.
+                    // Commands queued during init run 10 s later, the others in the next frame.
                     if (m_CmdQueue.Count>0)
                         return 10.0f; 
-                    return 0.0f;
+                    return -1.0f;
 
 
                 }
@@ -485,8 +492,9 @@ namespace XPlane10
                 logger.Error("FlightLoopCallback " + exc.Message);
             }
 
-            // Returning 0 stops further calls until the interval is set again.
-            return 0;
+            // -1 calls it again in the next frame, so commands queued from any thread run on the
+            // simulator's main thread.
+            return -1;
     }
 
         /// <summary>
@@ -496,16 +504,13 @@ namespace XPlane10
         {
             try
             {
-                // q the command. use a callback to execute all q'd commands
+                // q the command. the flight loop, called every frame, executes all q'd commands
                 m_CmdQueue.Enqueue(new EnqueuedCommand()
                 {
                     cmdName = cmdRef,
                     cmdRef = 0,
                     cmdType = cmdType
                 });
-                // -1, relative to now, schedules the callback for the next frame, so the queued
-                // command runs on the main thread shortly.
-                NativeMethods.XPLMSetFlightLoopCallbackInterval(myFlightLoop, -1, 1, 0L);               
             }
             catch (Exception exc)
             {

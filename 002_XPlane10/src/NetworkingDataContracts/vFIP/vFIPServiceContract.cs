@@ -207,8 +207,8 @@ namespace NetworkingDataContracts.vFIP
                 Serial = br.ReadString();
                 Frame = br.ReadInt64();
                 var cnt = br.ReadInt32();
-                // With a zero count Data keeps its previous value, which is null on a fresh
-                // instance.
+                // With a zero count Data is empty, so no items of an earlier update stay.
+                Data = new vFIPUpdate_Data[0];
                 if (cnt > 0)
                 {
                     var items = new List<vFIPUpdate_Data>();

@@ -29,9 +29,10 @@ namespace XPlane10.Datarefs
         private static NLog.Logger logger = new NLog.Logger("DatarefReader");
         /// <summary>
         /// Case-insensitive, so names that differ only in case count as one entry. LoadDatarefs
-        /// fills it when allowDefer is set, and LoadDeferredDataRefs drains it.
+        /// fills it when allowDefer is set, with each name's row as read, and LoadDeferredDataRefs
+        /// drains it.
         /// </summary>
-        public static HashSet<string> DeferredDataRefs = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+        internal static Dictionary<string, XDataRef> DeferredDataRefs = new Dictionary<string, XDataRef>(StringComparer.InvariantCultureIgnoreCase);
         /// <summary>
         /// Plain list with one dataref name per line. Unknown names are dropped, not deferred, and
         /// writability comes from X-Plane rather than from the file.
@@ -60,8 +61,8 @@ namespace XPlane10.Datarefs
         public static bool LoadDeferredDataRefs(ServiceWorker svc)
         {
             // Iterates over a copy because entries are removed inside the loop, and changing a
-            // HashSet while enumerating it would throw.
-            foreach (var l in DeferredDataRefs.ToList())
+            // Dictionary while enumerating it would throw.
+            foreach (var l in DeferredDataRefs.Keys.ToList())
             {
                 if (string.IsNullOrEmpty(l)) continue;
                 long refId = NativeMethods.XPLMFindDataRef(l);
@@ -70,15 +71,12 @@ namespace XPlane10.Datarefs
                     logger.Warn("Dataref '" + l + "' (deferred) was not found by x-plane! Trying later!");
                     continue;
                 }
-                XDataRef dref = new XDataRef
-                {
-                    Name = l,
-                    RefId = refId,
-                    AllDataTypes = NativeMethods.XPLMGetDataRefTypes(refId),
-                    ReadOnly = false,
-                };
+                XDataRef dref = DeferredDataRefs[l];
+                dref.RefId = refId;
+                dref.AllDataTypes = NativeMethods.XPLMGetDataRefTypes(refId);
                 dref.Update(-1, false);
-                svc.AddDataRef(dref, false);
+                // The same limit as in LoadDatarefs.
+                if (dref.NumberOfChilds <= 250) svc.AddDataRef(dref, false);
                 DeferredDataRefs.Remove(l);
             }
 
@@ -201,7 +199,7 @@ namespace XPlane10.Datarefs
                                 if (allowDefer)
                                 {
                                     logger.Warn("Dataref '" + refName + "' was not found by x-plane! Trying later!");
-                                    DeferredDataRefs.Add(refName);
+                                    DeferredDataRefs[refName] = new XDataRef(allowDefer) { Name = refName, ReadOnly = (refWrite == "n"), DefaultUnit = refUnit, Description = refUsage };
                                     allDone = false;
                                 }
                                 else logger.Warn("Dataref '" + refName + "' was not found by x-plane! Ignored!");

@@ -354,8 +354,10 @@ namespace IXROREN.neXt.Base
                     }
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                logger.Warn("{0}: Stop failed: {1}", WorkerName, ex.Message);
+            }
         }
 
         /// <summary>
@@ -643,13 +645,19 @@ namespace IXROREN.neXt.Base
         public static void SoftStopAll()
         {
             logger.Info("Stopsignal to all workerthreads");
-            // ToList takes a snapshot, so workers registered or disposed during the loop do not
-            // break the enumeration.
+            // Snapshot taken under the lock, so workers registered or disposed during the loop do
+            // not break the enumeration.
             Parallel.ForEach
             (
-                _AllWorkers.ToList(),
+                AllWorkers(),
                 x => x.SoftStop()
             );
+        }
+
+        private static List<IXRORENBackgroundWorker> AllWorkers()
+        {
+            lock (_AllWorkers)
+                return _AllWorkers.ToList();
         }
 
         /// <summary>
@@ -670,13 +678,13 @@ namespace IXROREN.neXt.Base
             logger.Info("Stopping all workerthreads");
             Parallel.ForEach
             (
-                _AllWorkers.ToList(),
+                AllWorkers(),
                 x => x.SoftStop()
             );
             // Gives the soft-stopped loops a grace period before the blocking second pass.
             Thread.Sleep(200);
 
-            foreach (var worker in _AllWorkers.ToList<IXRORENBackgroundWorker>())
+            foreach (var worker in AllWorkers())
             {
                 try
                 {
@@ -694,7 +702,8 @@ namespace IXROREN.neXt.Base
 
             // Cleared workers stay usable, but later StopAll and SoftStopAll calls no longer reach
             // them.
-            _AllWorkers.Clear();
+            lock (_AllWorkers)
+                _AllWorkers.Clear();
         }
 
         public void SetImmuneToPreStop(bool v)

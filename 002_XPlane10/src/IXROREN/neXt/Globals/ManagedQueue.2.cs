@@ -167,10 +167,11 @@ namespace IXROREN.neXt.Globals
 
         public void BackgroundProcessingDoWork(ISPADBackgroundThread workerThread, object argument)
         {
+            // Counts the items of this whole pass, so MaxQueuePerSchedule can end it.
+            int myCount = 0;
             while (!m_Queue.IsEmpty && workerThread.CanContinue() && m_Worker!=null)
             {
                 T o = default(T);
-                int myCount = 0;
                 int xtdDelay = 0;
                 // With NoDequeing set, the worker receives default(T) and items stay queued, so it
                 // keeps running while anything remains.
@@ -220,7 +221,8 @@ namespace IXROREN.neXt.Globals
                     {
                         // Returning ends this pass, and the delayed SignalIfNotEmpty starts the
                         // next one. This happens only when the delay is above 0. With ScheduleRate
-                        // 0 and a worker returning 0, the queue drains in one pass.
+                        // 0 and a worker returning 0, a pass ends once it has handled more than
+                        // MaxQueuePerSchedule items, and the next waits ScheduleCooldown.
                         Task.Delay(delay).ContinueWith((t) => SignalIfNotEmpty());
                         return;
                     }

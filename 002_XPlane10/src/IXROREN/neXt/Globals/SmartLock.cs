@@ -202,10 +202,10 @@ namespace IXROREN.neXt.Globals
         {
             try
             {
-                // HoldingTrace is cleared after the monitor is released, so another thread that
-                // just entered may have its trace wiped.
-                Monitor.Exit(LockObject);
+                // HoldingTrace is cleared before the monitor is released, so the trace of a
+                // thread that enters next is kept.
                 this.HoldingTrace = "";
+                Monitor.Exit(LockObject);
                 Interlocked.Decrement(ref _IsLocked);
             }
             catch (Exception ex)

@@ -33,7 +33,7 @@ namespace IXROREN.neXt.Data.DataContracts
                 DataContractJsonSerializerSettings sett = new DataContractJsonSerializerSettings();
                 sett.UseSimpleDictionaryFormat = true;
                 DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T), sett);
-                using (FileStream fileStream = new FileStream(filename, FileMode.Open))
+                using (FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     T obj = (T)ser.ReadObject(fileStream);
                     fileStream.Close();
@@ -81,9 +81,9 @@ namespace IXROREN.neXt.Data.DataContracts
         {
             try
             {
-                // FileMode.Create truncates an existing file first. A failure while writing leaves
-                // it partial, and the error is only logged.
-                using (FileStream fileStream = new FileStream(filename, FileMode.Create))
+                // Written to a file beside it that replaces it once complete, so a failure while
+                // writing leaves the old file as it was; the error reaches the caller.
+                using (FileStream fileStream = new FileStream(filename + ".tmp", FileMode.Create))
                 {
                     DataContractJsonSerializerSettings sett = new DataContractJsonSerializerSettings();
                     sett.UseSimpleDictionaryFormat = true;
@@ -95,10 +95,12 @@ namespace IXROREN.neXt.Data.DataContracts
                         writer.Flush();
                     }
                 }
+                File.Move(filename + ".tmp", filename, true);
             }
             catch (Exception ex)
             {
                 logger.Warn(ex.Message);
+                throw;
             }
         }
     }
